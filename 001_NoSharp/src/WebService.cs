@@ -56,6 +56,7 @@
 
 			var reader = new StreamReader(response);
 			result = reader.ReadToEnd();
+			reader.Close();
 
 			return result;
 		}
@@ -169,8 +170,8 @@
 			{
 				var responseStream = Request.GetResponse().GetResponseStream();
 
-				var reader = new StreamReader(responseStream);
-				return reader.ReadToEnd();
+				using (var reader = new StreamReader(responseStream))
+					return reader.ReadToEnd();
 			}
 		}
 	}

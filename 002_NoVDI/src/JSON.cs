@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Json;
 
 namespace NoVDI {
@@ -53,5 +54,14 @@ namespace NoVDI {
         }
 
         static JsonTextParser Parser = new JsonTextParser();
+
+        // One entry a member of the object: a string's text, a number's text, a nested object's JSON text.
+        public static Dictionary<String, String> AsDict(String json) {
+            var dict = new Dictionary<String, String>();
+            foreach (JsonObject field in (JsonObjectCollection)Parser.Parse(json)) {
+                dict[field.Name] = Convert.ToString(field.GetValue(), CultureInfo.InvariantCulture);
+            }
+            return dict;
+        }
     }
 }

@@ -32,7 +32,8 @@ namespace NoVDI {
 
         DESKTOP_PENDING,
         DESKTOP_READY,
-        ERROR_MESSAGE
+        ERROR_MESSAGE,
+        ERROR_DESKTOP_INEXISTANT
     };
 
     public class TCClient {

@@ -20,9 +20,11 @@ namespace NoVDI {
         protected readonly IBroker XMLProxy;
         protected readonly TCClientUI UI;
 
-        public TCServiceXML() {
+        public TCServiceXML(String URL, TCClientUI ui) {
+            UI = ui;
             try {
             XMLProxy = XmlRpcProxyGen.Create<IBroker>();
+            XMLProxy.Url = URL;
             }
             catch (Exception xn) {
                 UI.HandleException(xn);

@@ -128,8 +128,10 @@ namespace WinLauncher
         }
         public static string GetPhysicalID(int index)
         {
-            // index follows the order this call returns. An index past the end throws.
-            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
+            // index counts, in the order this call returns, the interfaces that have a physical
+            // address, so loopback is skipped. An index past the end throws.
+            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(i => i.GetPhysicalAddress().GetAddressBytes().Length > 0).ToArray();
             return toMAC(interfaces[index].GetPhysicalAddress().ToString());
         }
     }

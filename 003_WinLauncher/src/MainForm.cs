@@ -214,44 +214,50 @@ namespace WinLauncher
             // Switch event
             switch (e)
             {
-                case Event.Creating:
+                case Event.AUTHENTICATING_TERMINAL:
                     tslStatus.Text = "Autenticando terminal...";
                     tslComment.Text = "ID "+Client.ID;
                     break;
-                case Event.ValidatingUser:
+                case Event.AUTHENTICATING_USER:
                     tslStatus.Text = "Validando credenciales...";
                     tslComment.Text = "ID "+Client.ID;
                     break;
-                case Event.InvalidUser:
+                case Event.AUTH_USER_ERROR:
                     MessageBox.Show("Usuario o contraseña incorrectos");
                     tslStatus.Text = "Introduzca sus credenciales";
                     break;
-                case Event.Requesting:
+                case Event.REQUEST_SENT:
                     tslStatus.Text = "Petición enviada al servidor";
                     break;
-                case Event.Requested:
+                case Event.RESPONSE_RECEIVED:
                     tslStatus.Text = "Respuesta recibida";
                     break;
-                case Event.ErrorDesktopInexistant:
+                case Event.ERROR_DESKTOP_INEXISTANT:
                     tslStatus.Text = "Introduzca sus credenciales";
                     break;
-                case Event.InvalidMessage:
+                case Event.UNEXPECTED_MESSAGE:
                     MessageBox.Show("Mensaje inesperado");
                     break;
-                case Event.ServerMessage:
+                case Event.ERROR_MESSAGE:
                     MessageBox.Show(info as string, "Error del servidor");
                     break;
-                case Event.NotReady:
+                case Event.DESKTOP_PENDING:
                     String status = "Esperando escritorio ({0}s)...";
-                    // Assumes one NotReady signal roughly every 5 seconds: the third shows "15s".
+                    // Assumes one DESKTOP_PENDING signal roughly every 5 seconds: the third shows "15s".
                     tries += 5;
                     tslStatus.Text = String.Format(status, tries);
                     // Repaints at once so the count is visible before control returns to the
                     // caller.
                     Refresh();
                     break;
-                case Event.Ready:
+                case Event.DESKTOP_READY:
                     tslStatus.Text = "Conectando a su escritorio...";
+                    break;
+                case Event.AUTH_NOT_NEEDED:
+                    SignalNoAuthNeeded();
+                    break;
+                case Event.WAITING_USER_CREDS:
+                    SignalReady();
                     break;
             }
         }
