@@ -70,7 +70,7 @@
 			var state = new RequestState(req);
 
 			// no request data, get response from server immediately
-			req.BeginGetResponse(new AsyncCallback(ResponseCallback), state);
+			BeginGetResponse(req, state);
 
 			// Blocks the calling thread until ResponseCallback sets the event, so this overload is
 			// asynchronous only internally and returns after onResp has run.
@@ -110,11 +110,21 @@
 			req.GetRequestStream().Close();
 
 			// get response
-			req.BeginGetResponse(new AsyncCallback(ResponseCallback), state);
+			BeginGetResponse(req, state);
 
 			state.AsyncDone.WaitOne();
 
 			onResp(ResponseResult);
+		}
+
+		// Under mono the response would resume on the caller's synchronization context (a form's),
+		// which the WaitOne after this call blocks until the timeout, so it is begun without one.
+		protected void BeginGetResponse(WebRequest req, RequestState state)
+		{
+			var context = SynchronizationContext.Current;
+			SynchronizationContext.SetSynchronizationContext(null);
+			req.BeginGetResponse(new AsyncCallback(ResponseCallback), state);
+			SynchronizationContext.SetSynchronizationContext(context);
 		}
 
 		protected void RequestCallback(IAsyncResult result)
