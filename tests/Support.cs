@@ -121,15 +121,16 @@ namespace Tests
     /// <summary>The settings file lives in a temporary application-data folder, never the user's.</summary>
     static class Settings
     {
+        static readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
         static Settings()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
         }
 
         public static void Save(int port)
         {
+            Directory.CreateDirectory(Folder);
             WinLauncher.Global.SaveConfig(new Dictionary<string, string>
             {
                 { "Configuration.Server.proto", "http" },
@@ -138,9 +139,11 @@ namespace Tests
             }, WinLauncher.Global.ConfigFileName());
         }
 
+        /// <summary>As for a new user: no settings, not even the folder.</summary>
         public static void Remove()
         {
-            File.Delete(WinLauncher.Global.ConfigFileName());
+            if (Directory.Exists(Folder))
+                Directory.Delete(Folder, true);
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace WinLauncher
@@ -45,6 +46,8 @@ namespace WinLauncher
 
         private void btnAccept_Click(object sender, EventArgs e)
         {
+            // A new user's application-data folder may not exist yet (under mono, ~/.config).
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             Global.SaveConfig(GetOptions(), Global.ConfigFileName());
         }
 
