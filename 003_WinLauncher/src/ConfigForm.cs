@@ -23,8 +23,6 @@ namespace WinLauncher
         public ConfigForm(Configuration configuration)
         {
             InitializeComponent();
-            if (configuration != null)
-                SetOptions(configuration.Options);
         }
 
         public void SetOptions(Dictionary<string, string> options)
