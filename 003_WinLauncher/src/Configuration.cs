@@ -34,31 +34,32 @@ namespace WinLauncher
 			Dictionary<string,string> hash = new Dictionary<string, string>();
 			try 
 			{
-				XmlReader reader = XmlReader.Create (FileName);
-				// Parse the file and collect each attribute under its element path.
-				List<string> parents = new List<string>();
-				while (reader.Read())
+				using (XmlReader reader = XmlReader.Create (FileName))
 				{
-					switch (reader.NodeType)
+					// Parse the file and collect each attribute under its element path.
+					List<string> parents = new List<string>();
+					while (reader.Read())
 					{
-						case XmlNodeType.Element:	  
-						// Cuts the path back to the current depth so a sibling replaces the
-						// previous element. For example, <a><b x="1"/></a> gives key "a.b.x".
-						parents.RemoveRange(reader.Depth, parents.Count - reader.Depth);						
-						parents.Add (reader.Name);						
-						if (reader.HasAttributes && reader.MoveToFirstAttribute()) {							
-							do {
-								string[] names = parents.ToArray ();
-								string key = string.Join(".", names) + "." + reader.Name;
-								hash [key] = reader.Value;
-							} while (reader.MoveToNextAttribute ());
-						}											 
-						break;  
-						case XmlNodeType.Whitespace:							
-						break;
-					}							 							
+						switch (reader.NodeType)
+						{
+							case XmlNodeType.Element:	  
+							// Cuts the path back to the current depth so a sibling replaces the
+							// previous element. For example, <a><b x="1"/></a> gives key "a.b.x".
+							parents.RemoveRange(reader.Depth, parents.Count - reader.Depth);						
+							parents.Add (reader.Name);						
+							if (reader.HasAttributes && reader.MoveToFirstAttribute()) {							
+								do {
+									string[] names = parents.ToArray ();
+									string key = string.Join(".", names) + "." + reader.Name;
+									hash [key] = reader.Value;
+								} while (reader.MoveToNextAttribute ());
+							}											 
+							break;  
+							case XmlNodeType.Whitespace:							
+							break;
+						}							 							
+					}
 				}
-				reader.Close ();
 				// File values are merged only after the whole file parses, so a failed load leaves
 				// Options unchanged.
 				foreach (string key in hash.Keys)

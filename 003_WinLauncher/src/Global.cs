@@ -39,44 +39,45 @@ namespace WinLauncher
             var settings = new XmlWriterSettings();
             settings.Indent = true; 
 
-            XmlWriter writer = XmlWriter.Create(filename, settings);
-            writer.WriteStartDocument();
-
-            List<string> elements = new List<string>();
-            foreach (string entry in options.Keys)
+            using (XmlWriter writer = XmlWriter.Create(filename, settings))
             {
-                string value = options[entry];
-                // Each key is a dot path. All but the last segment name nested elements, and the
-                // last names an attribute, so "Configuration.Server.port" becomes port on
-                // <Configuration><Server>.
-                string[] path = entry.Split('.');
-                int i = 0;
-                // Counts the leading segments that match elements still open, so consecutive keys
-                // sharing "Configuration.Server" land on one element.
-                foreach (string previous in elements)
+                writer.WriteStartDocument();
+
+                List<string> elements = new List<string>();
+                foreach (string entry in options.Keys)
                 {
-                    if (path[i].Equals(previous))
+                    string value = options[entry];
+                    // Each key is a dot path. All but the last segment name nested elements, and the
+                    // last names an attribute, so "Configuration.Server.port" becomes port on
+                    // <Configuration><Server>.
+                    string[] path = entry.Split('.');
+                    int i = 0;
+                    // Counts the leading segments that match elements still open, so consecutive keys
+                    // sharing "Configuration.Server" land on one element.
+                    foreach (string previous in elements)
                     {
-                        i++;
+                        if (path[i].Equals(previous))
+                        {
+                            i++;
+                        }
                     }
+                    // Closes open elements deeper than the shared prefix before the new branch opens.
+                    for (int popCount = elements.Count; popCount > i; popCount--)
+                    {
+                        writer.WriteEndElement();
+                        elements.RemoveAt(elements.Count - 1);
+                    }
+                    for (; i < path.Length - 1; i++)
+                    {
+                        writer.WriteStartElement(path[i]);
+                        elements.Add(path[i]);
+                    }
+                    // An attribute must directly follow its element's start tag, so keys with the same
+                    // parent need to be enumerated together.
+                    writer.WriteAttributeString(path[path.Length - 1], value);
                 }
-                // Closes open elements deeper than the shared prefix before the new branch opens.
-                for (int popCount = elements.Count; popCount > i; popCount--)
-                {
-                    writer.WriteEndElement();
-                    elements.RemoveAt(elements.Count - 1);
-                }
-                for (; i < path.Length - 1; i++)
-                {
-                    writer.WriteStartElement(path[i]);
-                    elements.Add(path[i]);
-                }
-                // An attribute must directly follow its element's start tag, so keys with the same
-                // parent need to be enumerated together.
-                writer.WriteAttributeString(path[path.Length - 1], value);
+                writer.WriteEndDocument();
             }
-            writer.WriteEndDocument();
-            writer.Close();
         }
 
         //converts xml document back into a more manageable dictionary (didnt know about xpath...)
@@ -85,32 +86,33 @@ namespace WinLauncher
             Dictionary<string, string> options = new Dictionary<string, string>();
             try
             {
-                XmlReader reader = XmlReader.Create(Global.ConfigFileName());
-                var path = new List<string>();
-                while (reader.Read())
+                using (XmlReader reader = XmlReader.Create(Global.ConfigFileName()))
                 {
-                    switch (reader.NodeType)
+                    var path = new List<string>();
+                    while (reader.Read())
                     {
-                        case XmlNodeType.Element:
-                            // Depth equals the number of ancestors, so trimming to it drops the
-                            // previous sibling's branch.
-                            path.RemoveRange(reader.Depth, path.Count - reader.Depth);
-                            path.Add(reader.Name);
-                            if (reader.HasAttributes && reader.MoveToFirstAttribute())
-                            {
-                                do
+                        switch (reader.NodeType)
+                        {
+                            case XmlNodeType.Element:
+                                // Depth equals the number of ancestors, so trimming to it drops the
+                                // previous sibling's branch.
+                                path.RemoveRange(reader.Depth, path.Count - reader.Depth);
+                                path.Add(reader.Name);
+                                if (reader.HasAttributes && reader.MoveToFirstAttribute())
                                 {
-                                    string[] temp = path.ToArray();
-                                    string finalpath = string.Join(".", temp) + "." + reader.Name;
-                                    options[finalpath] = reader.Value;
-                                } while (reader.MoveToNextAttribute());
-                            }
-                            break;
-                        case XmlNodeType.Whitespace:
-                            break;
+                                    do
+                                    {
+                                        string[] temp = path.ToArray();
+                                        string finalpath = string.Join(".", temp) + "." + reader.Name;
+                                        options[finalpath] = reader.Value;
+                                    } while (reader.MoveToNextAttribute());
+                                }
+                                break;
+                            case XmlNodeType.Whitespace:
+                                break;
+                        }
                     }
                 }
-                reader.Close();
             }
             catch (Exception)
             {

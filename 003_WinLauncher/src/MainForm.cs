@@ -336,6 +336,7 @@ namespace WinLauncher
                 // and the double-click is ignored until then.
                 select = (lbx.SelectedItem as Option).key;
             }
+            f.Dispose();
 
             return select;
         }
