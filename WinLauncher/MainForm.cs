@@ -28,8 +28,8 @@ namespace WinLauncher
         private ToolStripStatusLabel tslStatus;
         private ToolStripStatusLabel tslComment;
         private PictureBox pbxBackground;
-        private ToolStripButton toolStripSplitButton1;
-        private ToolStripSeparator toolStripStatusLabel1;
+        private ToolStripButton tsbConfig;
+        private ToolStripSeparator toolStripSeparator1;
 
         public MainForm()
         {
@@ -183,7 +183,7 @@ namespace WinLauncher
             if (e.KeyCode == Keys.Return)
                 tbxPass.Focus();
         }
-        private void toolStripSplitButton1_Click(object sender, EventArgs e)
+        private void tsbConfig_Click(object sender, EventArgs e)
         {
             // Call configuration dialog
             Dictionary<string, string> cfg = DlgConfig(Config);
@@ -397,8 +397,8 @@ namespace WinLauncher
             this.tbxPass = new TextBox();
             this.tbxUser = new TextBox();
             this.statusStrip1 = new StatusStrip();
-            this.toolStripSplitButton1 = new ToolStripButton();
-            this.toolStripStatusLabel1 = new ToolStripSeparator();
+            this.tsbConfig = new ToolStripButton();
+            this.toolStripSeparator1 = new ToolStripSeparator();
             this.tslStatus = new ToolStripStatusLabel();
             this.tslComment = new ToolStripStatusLabel();
             this.pbxBackground = new PictureBox();
@@ -430,8 +430,8 @@ namespace WinLauncher
             // statusStrip1
             //
             this.statusStrip1.Items.AddRange(new ToolStripItem[] {
-                this.toolStripSplitButton1,
-                this.toolStripStatusLabel1,
+                this.tsbConfig,
+                this.toolStripSeparator1,
                 this.tslStatus,
                 this.tslComment});
             this.statusStrip1.Location = new Point(0, 290);
@@ -441,18 +441,18 @@ namespace WinLauncher
             this.statusStrip1.TabIndex = 12;
             this.statusStrip1.Text = "statusStrip1";
             //
-            // toolStripSplitButton1
+            // tsbConfig
             //
-            this.toolStripSplitButton1.DisplayStyle = ToolStripItemDisplayStyle.Image;
-            this.toolStripSplitButton1.Image = global::WinLauncher.Properties.Resources.wrench;
-            this.toolStripSplitButton1.Name = "toolStripSplitButton1";
-            this.toolStripSplitButton1.Size = new Size(23, 21);
-            this.toolStripSplitButton1.Click += new EventHandler(this.toolStripSplitButton1_Click);
+            this.tsbConfig.DisplayStyle = ToolStripItemDisplayStyle.Image;
+            this.tsbConfig.Image = global::WinLauncher.Properties.Resources.wrench;
+            this.tsbConfig.Name = "tsbConfig";
+            this.tsbConfig.Size = new Size(23, 21);
+            this.tsbConfig.Click += new EventHandler(this.tsbConfig_Click);
             //
-            // toolStripStatusLabel1
+            // toolStripSeparator1
             //
-            this.toolStripStatusLabel1.Name = "toolStripStatusLabel1";
-            this.toolStripStatusLabel1.Size = new Size(6, 23);
+            this.toolStripSeparator1.Name = "toolStripSeparator1";
+            this.toolStripSeparator1.Size = new Size(6, 23);
             //
             // tslStatus
             //

@@ -69,7 +69,7 @@ namespace Tests
                     Assert.Equal("ID " + id, Item(form, "tslComment").Text);
                     Assert.Equal(new[] { "/vdi/authmode {\"hwaddress\": \"" + id + "\"}" }, broker.Requests);
                     Assert.Equal(new System.Drawing.Size(471, 294), Find<PictureBox>(form, "pbxBackground").Image.Size);
-                    Assert.NotNull(Item(form, "toolStripSplitButton1").Image);
+                    Assert.NotNull(Item(form, "tsbConfig").Image);
                 }
             }
         }
@@ -105,7 +105,7 @@ namespace Tests
                 Settings.Save(old.Port);
                 using (MainForm form = Start())
                 {
-                    Item(form, "toolStripSplitButton1").PerformClick();
+                    Item(form, "tsbConfig").PerformClick();
 
                     Assert.Equal(new[] { "Configuración" }, modals.Titles);
                     Assert.Single(old.Requests);
