@@ -28,7 +28,7 @@
 
 		public string Request(string path, string data = null)
 		{
-			var result = (string) null;
+			string result = null;
 			var target = URL + path;
 
 			var req = WebRequest.Create(target) as HttpWebRequest;

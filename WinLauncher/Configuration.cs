@@ -49,8 +49,7 @@ namespace WinLauncher
 							parents.Add (reader.Name);						
 							if (reader.HasAttributes && reader.MoveToFirstAttribute()) {							
 								do {
-									string[] names = parents.ToArray ();
-									string key = string.Join(".", names) + "." + reader.Name;
+									string key = string.Join(".", parents) + "." + reader.Name;
 									hash [key] = reader.Value;
 								} while (reader.MoveToNextAttribute ());
 							}											 

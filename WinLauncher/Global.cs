@@ -102,8 +102,7 @@ namespace WinLauncher
                                 {
                                     do
                                     {
-                                        string[] temp = path.ToArray();
-                                        string finalpath = string.Join(".", temp) + "." + reader.Name;
+                                        string finalpath = string.Join(".", path) + "." + reader.Name;
                                         options[finalpath] = reader.Value;
                                     } while (reader.MoveToNextAttribute());
                                 }

@@ -100,7 +100,6 @@ namespace WinLauncher
             // Start
             try
             {
-                string[] args = Environment.GetCommandLineArgs();
                 string PhysicalID = Global.GetPhysicalID(0);
                 Config = Global.GetConfig();
                 string WorkerUrl =
@@ -351,7 +350,6 @@ namespace WinLauncher
                 {
                     WindowState = FormWindowState.Minimized;
 
-                    string address = pms["ts_server_ip"];
                     Dictionary<string, string> cfg = new Dictionary<string, string>
                         {
                             { "server", pms["ts_server_ip"] },
